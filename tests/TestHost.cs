@@ -13,6 +13,8 @@ using YARG.Core.Game;
 using YARG.Gameplay;
 using YARG.Input;
 using YARG.Localization;
+using YARG.Menu.DifficultySelect;
+using YARG.Menu.Navigation;
 using YARG.Player;
 using YARG.Playback;
 using YARG.Settings;
@@ -32,7 +34,7 @@ internal sealed class TestHost : IDisposable
     private readonly TextWriter _console = Console.Out;
     private readonly StringWriter _log = new();
 
-    public TestHost(bool startDevice = true)
+    public TestHost(bool startDevice = true, bool load = true)
     {
         Console.SetOut(TextWriter.Synchronized(_log));
         Folder = Directory.CreateTempSubdirectory("notetick").FullName;
@@ -45,7 +47,10 @@ internal sealed class TestHost : IDisposable
         LocalizationManager.TryParseAndLoadLanguage("en-US");
         SettingsManager.LoadSettings();
         Player = PlayerContainer.CreatePlayerFromProfile(Profile);
-        Load();
+        if (load)
+        {
+            Load();
+        }
     }
 
     public string Folder { get; }
@@ -54,9 +59,31 @@ internal sealed class TestHost : IDisposable
     public YargPlayer Player { get; }
     public GameObject PluginObject { get; private set; }
     public GameManager Game { get; private set; }
+    public DifficultySelectMenu Menu { get; private set; }
     public SongRunner Runner { get; private set; }
     public string Log => _log.ToString();
     public string ConfigFile => Path.Combine(Paths.ConfigPath, Plugin.PluginGuid + ".cfg");
+
+    /// <summary>
+    /// The custom sound folder beside the plug-in assembly; removed on dispose.
+    /// </summary>
+    public static string CustomSounds => Path.Combine(AppContext.BaseDirectory, "CustomSounds");
+
+    public DifficultySelectMenu OpenMenu() => Menu ??= new GameObject("DifficultySelectMenu").AddComponent<DifficultySelectMenu>();
+
+    /// <summary>
+    /// The difficulty menu's items in the order shown.
+    /// </summary>
+    public List<NavigatableBehaviour> MenuItems
+    {
+        get
+        {
+            var container = Menu.transform.GetChild(0);
+            return Enumerable.Range(0, container.childCount).Select(i => container.GetChild(i).GetComponent<NavigatableBehaviour>()).ToList();
+        }
+    }
+
+    public ModifierItem Toggle(string name) => (ModifierItem)MenuItems.First(item => item.Text.EndsWith(name));
 
     public void Load()
     {
@@ -113,8 +140,16 @@ internal sealed class TestHost : IDisposable
         {
             UnityEngine.Object.Destroy(Game.gameObject);
         }
+        if (Menu != null)
+        {
+            UnityEngine.Object.Destroy(Menu.gameObject);
+        }
         Unload();
         PlayerContainer.DisposePlayer(Player);
+        if (Directory.Exists(CustomSounds))
+        {
+            Directory.Delete(CustomSounds, true);
+        }
         Bass.Free();
         Console.SetOut(_console);
         Directory.Delete(Folder, true);
