@@ -15,6 +15,7 @@ using YARG.Input;
 using YARG.Localization;
 using YARG.Menu.DifficultySelect;
 using YARG.Menu.Navigation;
+using YARG.Menu.Settings;
 using YARG.Player;
 using YARG.Playback;
 using YARG.Settings;
@@ -34,12 +35,20 @@ internal sealed class TestHost : IDisposable
     private readonly TextWriter _console = Console.Out;
     private readonly StringWriter _log = new();
 
-    public TestHost(bool startDevice = true, bool load = true)
+    public static readonly Guid ProfileId = new("0d4f6a35-8f0e-4b8e-a8d8-0f4c3e1f2a77");
+
+    /// <param name="config">Written to the plug-in's config file before it loads.</param>
+    public TestHost(bool startDevice = true, bool load = true, string config = null)
     {
         Console.SetOut(TextWriter.Synchronized(_log));
         Folder = Directory.CreateTempSubdirectory("notetick").FullName;
         Paths.ConfigPath = Path.Combine(Folder, "config");
         Paths.PluginPath = Folder;
+        if (config != null)
+        {
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllText(ConfigFile, config);
+        }
         if (startDevice)
         {
             Audio.Initialize();
@@ -55,7 +64,7 @@ internal sealed class TestHost : IDisposable
 
     public string Folder { get; }
     public BassAudioManager Audio { get; } = new();
-    public YargProfile Profile { get; } = new() { Name = "Test" };
+    public YargProfile Profile { get; } = new() { Id = ProfileId, Name = "Test" };
     public YargPlayer Player { get; }
     public GameObject PluginObject { get; private set; }
     public GameManager Game { get; private set; }
@@ -84,6 +93,12 @@ internal sealed class TestHost : IDisposable
     }
 
     public ModifierItem Toggle(string name) => (ModifierItem)MenuItems.First(item => item.Text.EndsWith(name));
+
+    /// <summary>
+    /// Config file lines that select <paramref name="sound"/> for the test's profile.
+    /// </summary>
+    public static string Selecting(string sound, string playback = "")
+        => $"[State]\nProfileSounds = {ProfileId:D}={sound}\n[Playback]\n{playback}\n";
 
     public void Load()
     {
@@ -140,9 +155,9 @@ internal sealed class TestHost : IDisposable
         {
             UnityEngine.Object.Destroy(Game.gameObject);
         }
-        if (Menu != null)
+        foreach (var menu in new MonoBehaviour[] { Menu, SettingsMenu.Instance }.Where(menu => menu != null))
         {
-            UnityEngine.Object.Destroy(Menu.gameObject);
+            UnityEngine.Object.Destroy(menu.gameObject);
         }
         Unload();
         PlayerContainer.DisposePlayer(Player);
