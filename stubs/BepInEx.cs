@@ -36,13 +36,10 @@ namespace BepInEx
     /// </summary>
     public sealed class PluginInfo
     {
-        public PluginInfo(BepInPlugin metadata, string location)
+        public PluginInfo(string location)
         {
-            Metadata = metadata;
             Location = location;
         }
-
-        public BepInPlugin Metadata { get; }
 
         /// <summary>
         /// Path of the plug-in's assembly.
@@ -69,7 +66,7 @@ namespace BepInEx
         {
             var metadata = GetType().GetCustomAttribute<BepInPlugin>()
                 ?? throw new InvalidOperationException($"{GetType()} has no BepInPlugin attribute.");
-            Info = new PluginInfo(metadata, GetType().Assembly.Location);
+            Info = new PluginInfo(GetType().Assembly.Location);
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
         }

@@ -161,6 +161,7 @@ public class JobTests
         Assert.Single(host.RunTo(0.2));
 
         host.Unload();
+        Assert.False(Plugin.Scheduler.IsActive);
         Assert.Empty(host.RunTo(0.4));
         Assert.Null(SettingsManager.GetSettingByName("NoteTickVolume"));
         host.OpenMenu().CreateModifierMenu();

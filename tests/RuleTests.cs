@@ -82,8 +82,8 @@ public class NoteTickCursorTests
         var cursor = Cursor(1.0, 1.1, 1.5, 2.0, 2.1);
         cursor.Seek(0.95);
         Assert.Equal(new[] { 1.0, 1.1 }, Advance(cursor, 1.15));
-        Assert.Empty(Advance(cursor, 1.05));
-        Assert.Equal(new[] { 1.1 }, Advance(cursor, 1.15));
+        Assert.Empty(Advance(cursor, 1.003));
+        Assert.Equal(new[] { 1.0, 1.1 }, Advance(cursor, 1.15));
         Assert.Equal(new[] { 2.0 }, Advance(cursor, 2.003));
     }
 

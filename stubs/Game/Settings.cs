@@ -140,16 +140,15 @@ namespace YARG.Settings.Metadata
 
     public sealed class FieldMetadata : AbstractMetadata
     {
+        /// <summary>
+        /// The two flags are layout hints of the game's settings menu, which the stand-in does not draw.
+        /// </summary>
         public FieldMetadata(string fieldName, bool hasDescription, bool hasPreview)
         {
             FieldName = fieldName;
-            HasDescription = hasDescription;
-            HasPreview = hasPreview;
         }
 
         public string FieldName { get; }
-        public bool HasDescription { get; }
-        public bool HasPreview { get; }
     }
 }
 
