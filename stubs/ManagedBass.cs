@@ -290,38 +290,38 @@ namespace ManagedBass
             stream.Position = 0;
             var magic = System.Text.Encoding.ASCII.GetString(head);
 
-            var buffer = new float[4096];
-            long samples = 0;
-            int read;
             if (magic == "RIFF")
             {
                 using var wav = new WaveFileReader(stream);
                 var provider = wav.ToSampleProvider();
-                while ((read = provider.Read(buffer)) > 0)
-                {
-                    samples += read;
-                }
-                return samples / (double)(wav.WaveFormat.SampleRate * wav.WaveFormat.Channels);
+                return DecodeSeconds(buffer => provider.Read(buffer), wav.WaveFormat.SampleRate, wav.WaveFormat.Channels);
             }
             if (magic == "OggS")
             {
                 using var vorbis = new VorbisReader(stream, false);
-                while ((read = vorbis.ReadSamples(buffer, 0, buffer.Length)) > 0)
-                {
-                    samples += read;
-                }
-                return samples / (double)(vorbis.SampleRate * vorbis.Channels);
+                return DecodeSeconds(buffer => vorbis.ReadSamples(buffer, 0, buffer.Length), vorbis.SampleRate, vorbis.Channels);
             }
             if (magic.StartsWith("ID3") || (head[0] == 0xFF && (head[1] & 0xE0) == 0xE0))
             {
                 using var mp3 = new MpegFile(stream);
-                while ((read = mp3.ReadSamples(buffer, 0, buffer.Length)) > 0)
-                {
-                    samples += read;
-                }
-                return samples / (double)(mp3.SampleRate * mp3.Channels);
+                return DecodeSeconds(buffer => mp3.ReadSamples(buffer, 0, buffer.Length), mp3.SampleRate, mp3.Channels);
             }
             return 0;
+        }
+
+        /// <summary>
+        /// Reads every sample a decoder gives and returns their length in seconds.
+        /// </summary>
+        private static double DecodeSeconds(Func<float[], int> read, int sampleRate, int channels)
+        {
+            var buffer = new float[4096];
+            long samples = 0;
+            int count;
+            while ((count = read(buffer)) > 0)
+            {
+                samples += count;
+            }
+            return samples / (double)(sampleRate * channels);
         }
 
         private static bool Succeed()
