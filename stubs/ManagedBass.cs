@@ -1,14 +1,17 @@
 // Stand-in for the audio library (ManagedBass): a working replacement for its sample and channel
-// calls. Samples are really decoded (WAV through NAudio.Core, Ogg Vorbis through NVorbis, MP3
-// through NLayer); the output device is a stand-in that keeps a list of what it played instead
+// calls. Samples are really decoded (WAV through NAudio.Core, Ogg Vorbis through NVorbis, Ogg Opus
+// through NVorbis's Ogg reader and Concentus, MP3 through NLayer); the output device is a stand-in that keeps a list of what it played instead
 // of sounding it. Written from what src/ calls; see README.md.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Concentus;
 using NAudio.Wave;
 using NLayer;
 using NVorbis;
+using NVorbis.Contracts;
+using NVorbis.Ogg;
 
 namespace ManagedBass
 {
@@ -298,6 +301,21 @@ namespace ManagedBass
             }
             if (magic == "OggS")
             {
+                using var ogg = new ContainerReader(stream, false);
+                NVorbis.Contracts.IPacketProvider packets = null;
+                ogg.NewStreamCallback = provider => (packets ??= provider) == provider;
+                if (ogg.TryInit() && ReadBytes(packets.GetNextPacket()) is var opusHead
+                    && System.Text.Encoding.ASCII.GetString(opusHead, 0, Math.Min(8, opusHead.Length)) == "OpusHead")
+                {
+                    // Byte 9 of OpusHead is the channel count; the next packet is OpusTags, then audio.
+                    int channels = opusHead[9];
+                    packets.GetNextPacket();
+                    var decoder = OpusCodecFactory.CreateDecoder(48_000, channels);
+                    var pcm = new float[5760 * channels];
+                    return DecodeSeconds(_ => packets.GetNextPacket() is { } packet
+                        ? decoder.Decode(ReadBytes(packet), pcm, 5760, false) * channels : 0, 48_000, channels);
+                }
+                stream.Position = 0;
                 using var vorbis = new VorbisReader(stream, false);
                 return DecodeSeconds(buffer => vorbis.ReadSamples(buffer, 0, buffer.Length), vorbis.SampleRate, vorbis.Channels);
             }
@@ -322,6 +340,20 @@ namespace ManagedBass
                 samples += count;
             }
             return samples / (double)(sampleRate * channels);
+        }
+
+        /// <summary>
+        /// The bytes of one Ogg packet.
+        /// </summary>
+        private static byte[] ReadBytes(IPacket packet)
+        {
+            var bytes = new byte[packet.BitsRemaining / 8];
+            for (var i = 0; i < bytes.Length; i++)
+            {
+                bytes[i] = (byte)packet.ReadBits(8);
+            }
+            packet.Done();
+            return bytes;
         }
 
         private static bool Succeed()
