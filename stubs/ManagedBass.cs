@@ -1,7 +1,8 @@
 // Stand-in for the audio library (ManagedBass): a working replacement for its sample and channel
 // calls. Samples are really decoded (WAV through NAudio.Core, Ogg Vorbis through NVorbis, Ogg Opus
-// through NVorbis's Ogg reader and Concentus, MP3 through NLayer); the output device is a stand-in that keeps a list of what it played instead
-// of sounding it. Written from what src/ calls; see README.md.
+// through NVorbis's Ogg reader and Concentus, MP3 through NLayer); the output device is a
+// stand-in that keeps a list of what it played instead of sounding it. Written from what src/
+// calls; see README.md.
 using System;
 using System.Collections.Generic;
 using System.IO;
