@@ -246,7 +246,8 @@ namespace YargNoteTick.Audio
                 if (output >= 1 && output <= 30)
                 {
                     // Output channels are paired onto BASS speaker pairs in bits 24 and up: 1 and
-                    // 2 map to pair 1, 3 and 4 to pair 2, and 29 and 30 to pair 15.
+                    // 2 map to pair 1, 3 and 4 to pair 2, and 29 and 30 to pair 15. Any speaker
+                    // flag in the mask lets BASS replace the whole speaker field.
                     var outputFlags = (BassFlags)(((output + 1) / 2) << 24);
                     Bass.ChannelFlags(channel, outputFlags, BassFlags.SpeakerFront);
                 }
