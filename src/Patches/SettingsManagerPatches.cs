@@ -13,9 +13,8 @@ namespace YargNoteTick.Patches
         [HarmonyPrefix]
         private static bool GetSettingByName_Prefix(string name, ref ISettingType __result)
         {
-            // The literal must equal SettingsIntegration.NoteTickVolumeSettingName. Until
-            // Initialize runs the setting is null, and the original lookup handles the name.
-            if (name == "NoteTickVolume" && SettingsIntegration.NoteTickVolumeSetting != null)
+            // Until Initialize runs the setting is null, and the original lookup handles the name.
+            if (name == SettingsIntegration.NoteTickVolumeSettingName && SettingsIntegration.NoteTickVolumeSetting != null)
             {
                 __result = SettingsIntegration.NoteTickVolumeSetting;
                 return false; // Skip original method execution
