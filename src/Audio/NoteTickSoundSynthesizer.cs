@@ -70,10 +70,10 @@ public static class NoteTickSoundSynthesizer
 
             // Compact metallic click: two inharmonic partials, the lower one with a short
             // downward pitch sweep, plus a brief filtered noise burst for the transient.
-            double radarSweep = 1.0 + 0.18 * Math.Exp(-ms / 0.75);
+            double pitchSweep = 1.0 + 0.18 * Math.Exp(-ms / 0.75);
             // The lower partial starts 18% sharp (2150 Hz reads as about 2537 Hz) and settles
             // within a few milliseconds.
-            double tones = 0.95 * Math.Sin(2.0 * Math.PI * toneA * radarSweep * t) * Math.Exp(-Math.Pow(ms / decayMs, 1.35)) +
+            double tones = 0.95 * Math.Sin(2.0 * Math.PI * toneA * pitchSweep * t) * Math.Exp(-Math.Pow(ms / decayMs, 1.35)) +
                            0.55 * Math.Sin(2.0 * Math.PI * toneB * t) * Math.Exp(-ms / (decayMs * 0.55));
             double white = random.NextDouble() * 2.0 - 1.0;
             // A one-pole low-pass followed by a one-pole high-pass band-limits the noise; the
@@ -162,10 +162,10 @@ public static class NoteTickSoundSynthesizer
 
             // The noise level follows whichever is strongest: the initial snap, the first
             // slap at 1.8 ms, or the longer second slap at 3.8 ms.
-            double snapTone = 1.0 * Math.Exp(-ms / 2.6);
-            double firstGap = ms >= 1.8 ? 0.78 * Math.Exp(-(ms - 1.8) / 2.4) : 0.0;
-            double secondGap = ms >= 3.8 ? 0.78 * Math.Exp(-Math.Pow((ms - 3.8) / (isAccent ? 12.0 : 10.0), 1.3)) : 0.0;
-            double noiseEnvelope = Math.Max(snapTone, Math.Max(firstGap, secondGap));
+            double snap = 1.0 * Math.Exp(-ms / 2.6);
+            double firstSlap = ms >= 1.8 ? 0.78 * Math.Exp(-(ms - 1.8) / 2.4) : 0.0;
+            double secondSlap = ms >= 3.8 ? 0.78 * Math.Exp(-Math.Pow((ms - 3.8) / (isAccent ? 12.0 : 10.0), 1.3)) : 0.0;
+            double noiseEnvelope = Math.Max(snap, Math.Max(firstSlap, secondSlap));
 
             // Band-pass filtered noise, with a little raw noise mixed in at the very start.
             double noise = (random.NextDouble() * 2.0 - 1.0) * noiseEnvelope;
@@ -175,9 +175,9 @@ public static class NoteTickSoundSynthesizer
             x2 = x1; x1 = noise;
             y2 = y1; y1 = filtered;
             // Adds a decaying share of unfiltered noise for a sharper onset.
-            double hp = 0.88 * filtered + 0.35 * noise * Math.Exp(-ms / 2.2);
+            double mixed = 0.88 * filtered + 0.35 * noise * Math.Exp(-ms / 2.2);
 
-            samples[i] = (float)(attack * hp);
+            samples[i] = (float)(attack * mixed);
         }
 
         ApplyLoudnessMaximizeEndFadeAndNormalize(samples, drive, targetPeak);
