@@ -84,8 +84,7 @@ public static class NoteTickSoundSynthesizer
             prevHp = bp;
             double noise = 0.65 * bp * Math.Exp(-ms / 1.25);
 
-            double shaped = attack * (tones + noise);
-            samples[i] = (float)shaped;
+            samples[i] = (float)(attack * (tones + noise));
         }
 
         ApplyLoudnessMaximizeEndFadeAndNormalize(samples, drive, targetPeak);
@@ -230,8 +229,7 @@ public static class NoteTickSoundSynthesizer
             prevHp = hp;
             double noise = hp * Math.Exp(-ms / 1.3);
 
-            double shaped = attack * (body + 0.4 * noise);
-            samples[i] = (float)shaped;
+            samples[i] = (float)(attack * (body + 0.4 * noise));
         }
 
         ApplyLoudnessMaximizeEndFadeAndNormalize(samples, drive, targetPeak);
