@@ -183,7 +183,6 @@ public sealed class NoteTickModifierState
         // "D" writes the hyphenated GUID form that Guid.TryParse reads back, and the sound is
         // written by enum name for Enum.TryParse. An empty dictionary serializes to an empty
         // string.
-        var serialized = string.Join(",", _profileSounds.Select(kvp => $"{kvp.Key:D}={kvp.Value}"));
-        _configEntry.Value = serialized;
+        _configEntry.Value = string.Join(",", _profileSounds.Select(kvp => $"{kvp.Key:D}={kvp.Value}"));
     }
 }

@@ -91,8 +91,7 @@ public static class NoteTimeline
             // ending notes never tick.
             if (note.IsChild || note.IsBigRockEnding) continue;
 
-            bool isChord = note.IsChord;
-            raw.Add(new NoteTickEvent(note.Time, isChord));
+            raw.Add(new NoteTickEvent(note.Time, isAccent: note.IsChord));
         }
 
         return SortAndDeduplicate(raw);
