@@ -23,7 +23,7 @@ namespace YargNoteTick.Patches
 
         public static VolumeSetting NoteTickVolumeSetting { get; private set; }
 
-        private static bool _tabsInjected;
+        private static bool _soundTabInjected;
         private static bool _quickSettingsInjected;
         /// <summary>
         /// Milliseconds at the last settings preview tick. Used to limit previews to one per 200
@@ -61,7 +61,7 @@ namespace YargNoteTick.Patches
         {
             // Once set, this flag makes later calls return at once. It is also set when the entry
             // is found already present.
-            if (_tabsInjected)
+            if (_soundTabInjected)
             {
                 return;
             }
@@ -85,7 +85,7 @@ namespace YargNoteTick.Patches
                 {
                     if (settingsList[i] is FieldMetadata fm && fm.FieldName == NoteTickVolumeSettingName)
                     {
-                        _tabsInjected = true;
+                        _soundTabInjected = true;
                         return;
                     }
                 }
@@ -118,7 +118,7 @@ namespace YargNoteTick.Patches
                     settingsList.Add(fieldMetadata);
                 }
 
-                _tabsInjected = true;
+                _soundTabInjected = true;
                 Plugin.Log?.LogInfo($"Registered 'Note Tick Volume' in Settings -> Sound -> Volume.");
             }
             catch (Exception ex)
